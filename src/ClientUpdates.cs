@@ -69,4 +69,4 @@ internal static class ClientUpdates {
         return false;
     }
 }
-internal static class ClientRelease { internal const string Feed = "https://workbench-updates.example/releases/windows/"; }
+internal static class ClientRelease { internal static readonly string Feed = Environment.GetEnvironmentVariable("WORKBENCH_UPDATE_FEED") ?? "https://workbench-updates.example/releases/windows/"; }

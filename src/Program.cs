@@ -51,9 +51,9 @@ internal static class Program
         dynamic document = null;
         try
         {
-            // This returns null when the ProgID is not registered, which is the only case that
-            // selects the reader.
-            Type type = Type.GetTypeFromProgID("CorelDRAW.Application");
+            // This is null when the ProgID is not registered, or under Mono, which has no COM;
+            // that is the only case that selects the reader.
+            Type type = Type.GetType("Mono.Runtime") == null ? Type.GetTypeFromProgID("CorelDRAW.Application") : null;
             if (type == null)
             {
                 ExportWithInstalledReader(work);
