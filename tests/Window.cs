@@ -12,12 +12,17 @@ using Xunit;
 /// </summary>
 public sealed class Window : IAsyncLifetime {
   public readonly Scratch Home = new Scratch(true);
-  public Process Process;
+  /// <summary>Starts the workbench and returns what waits for it to end.</summary>
+  public Func<Scratch, Func<bool>> Launch = home => {
+    Process process = home.Start("");
+    return () => process.WaitForExit(20000);
+  };
+  public Func<bool> Ended;
   public IBrowser Browser;
   public IPage Page;
 
   public async Task InitializeAsync() {
-    Process = Home.Start("");
+    Ended = Launch(Home);
     string port = Path.Combine(Home.Data, "MenswearDesignTrial", "WebView", "DevToolsActivePort");
     for (int i = 0; Browser == null; i++) {
       await Task.Delay(500);
@@ -34,7 +39,7 @@ public sealed class Window : IAsyncLifetime {
   }
 
   public Task Status(string text) {
-    return Page.WaitForFunctionAsync("text => document.getElementById('status').innerText.includes(text)", new WaitForFunctionOptions { Timeout = 60000 }, text);
+    return Page.WaitForFunctionAsync("text => document.getElementById('status').lastElementChild?.textContent === text", new WaitForFunctionOptions { Timeout = 60000 }, text);
   }
 
   /// <summary>Posts a message as the page does and returns the error or message of the first reply of that op.</summary>
@@ -50,6 +55,11 @@ public sealed class Window : IAsyncLifetime {
     })", message, op);
   }
 
+  public async Task Pick(string path) {
+    await Page.EvaluateExpressionAsync("document.getElementById('pick').value = ''");
+    await (await Page.QuerySelectorAsync("#pick")).UploadFileAsync(path);
+  }
+
   public Task Drop(string sample) {
     return Page.EvaluateFunctionAsync(@"(data, name) => {
       const transfer = new DataTransfer();
@@ -58,9 +68,17 @@ public sealed class Window : IAsyncLifetime {
     }", Convert.ToBase64String(File.ReadAllBytes(Scratch.Sample(sample))), sample);
   }
 
+  /// <summary>Answers the save dialog of that title with a path, through the keyboard.</summary>
+  public static void Answer(string title, string path) {
+    var answer = new ProcessStartInfo("bash", "-c \"for i in $(seq 150); do for w in $(xdotool search --name .); do [[ $(xdotool getwindowname $w) == $TITLE ]] && break 2; done; sleep 0.2; done; xdotool windowfocus --sync $w key --clearmodifiers ctrl+a type --delay 20 $TARGET; xdotool key Return\"") { UseShellExecute = false };
+    answer.EnvironmentVariables["TITLE"] = title;
+    answer.EnvironmentVariables["TARGET"] = path;
+    Process.Start(answer).WaitForExit();
+  }
+
   public async Task DisposeAsync() {
     try { await Browser.CloseAsync(); } catch (Exception) { }
-    if (!Process.WaitForExit(20000)) Process.Kill();
+    Ended();
     Home.Dispose();
   }
 }

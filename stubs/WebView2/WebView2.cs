@@ -27,7 +27,7 @@ namespace Microsoft.Web.WebView2.WinForms {
         Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
         DefaultViewport = null,
         IgnoredDefaultArgs = new[] { "--enable-automation", "about:blank" },
-        Args = new[] { "--no-sandbox", "--test-type", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run",
+        Args = new[] { "--no-sandbox", "--test-type", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run", "--lang=zh-CN",
           "--app=data:text/html,", "--window-position=" + area.X + "," + area.Y, "--window-size=" + area.Width + "," + area.Height }
       });
       CoreWebView2 core = new CoreWebView2(this, browser, (await browser.PagesAsync())[0]);
@@ -183,7 +183,7 @@ namespace Microsoft.Web.WebView2.Core {
         if (request.IsNavigationRequest && request.Frame.ParentFrame == null) {
           var args = new CoreWebView2NavigationStartingEventArgs { Uri = request.Url };
           control.Invoke(new Action(() => NavigationStarting?.Invoke(this, args)));
-          if (args.Cancel) { await request.AbortAsync(); return; }
+          if (args.Cancel) { await request.AbortAsync(RequestAbortErrorCode.Aborted); return; }
         }
         Uri uri = new Uri(request.Url);
         string folder;
