@@ -27,7 +27,7 @@ namespace Microsoft.Web.WebView2.WinForms {
         Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
         DefaultViewport = null,
         IgnoredDefaultArgs = new[] { "--enable-automation", "about:blank" },
-        Args = new[] { "--no-sandbox", "--test-type", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run", "--lang=zh-CN",
+        Args = new[] { "--no-sandbox", "--test-type", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run",
           "--app=data:text/html,", "--window-position=" + area.X + "," + area.Y, "--window-size=" + area.Width + "," + area.Height }
       });
       CoreWebView2 core = new CoreWebView2(this, browser, (await browser.PagesAsync())[0]);
