@@ -158,8 +158,9 @@ namespace Microsoft.Web.WebView2.Core {
       browser.CloseAsync().Wait(5000);
     }
 
+    /// <summary>Events that arrive while the control is going away are dropped.</summary>
     private void Raise(Action handler) {
-      if (!control.IsDisposed) control.BeginInvoke(handler);
+      try { control.BeginInvoke(handler); } catch (InvalidOperationException) { }
     }
 
     private async Task<bool> Receive(string source, string json, int count) {
