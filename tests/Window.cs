@@ -70,7 +70,7 @@ public sealed class Window : IAsyncLifetime {
 
   /// <summary>Answers the save dialog of that title with a path, through the keyboard.</summary>
   public static void Answer(string title, string path) {
-    var answer = new ProcessStartInfo("bash", "-c \"for i in $(seq 150); do for w in $(xdotool search --name .); do [[ $(xdotool getwindowname $w) == $TITLE ]] && break 2; done; sleep 0.2; done; xdotool windowfocus --sync $w key --clearmodifiers ctrl+a type --delay 20 $TARGET; xdotool key Return\"") { UseShellExecute = false };
+    var answer = new ProcessStartInfo("bash", "-c \"for i in $(seq 150); do for w in $(xdotool search --onlyvisible --name .); do [[ $(xdotool getwindowname $w) == $TITLE ]] && xdotool windowfocus --sync $w && break 2; done; sleep 0.2; done; xdotool key --clearmodifiers ctrl+a type --delay 20 $TARGET; xdotool key Return\"") { UseShellExecute = false };
     answer.EnvironmentVariables["TITLE"] = title;
     answer.EnvironmentVariables["TARGET"] = path;
     Process.Start(answer).WaitForExit();
