@@ -16,9 +16,15 @@ public sealed class Scratch : IDisposable {
   public Scratch(bool reader) {
     Directory.CreateDirectory(Temp);
     Directory.CreateDirectory(Work);
-    string readers = Path.Combine(Data, "MenswearDesignTrial", "Reader");
-    Directory.CreateDirectory(readers);
-    if (reader) Process.Start("ln", "-s /usr/bin/cdr2xhtml " + Path.Combine(readers, "cdr2xhtml.exe")).WaitForExit();
+    Directory.CreateDirectory(Path.GetDirectoryName(Reader));
+    if (reader) LinkReader();
+  }
+
+  public string Reader => Path.Combine(Data, "MenswearDesignTrial", "Reader", "cdr2xhtml.exe");
+
+  /// <summary>Links Debian's cdr2xhtml in as the reader, as the install step does.</summary>
+  public void LinkReader() {
+    Process.Start("ln", "-s /usr/bin/cdr2xhtml " + Reader).WaitForExit();
   }
 
   public static string Sample(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);

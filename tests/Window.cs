@@ -42,6 +42,10 @@ public sealed class Window : IAsyncLifetime {
     return Page.WaitForFunctionAsync("text => document.getElementById('status').lastElementChild?.textContent === text", new WaitForFunctionOptions { Timeout = 60000 }, text);
   }
 
+  public Task Post(object message) {
+    return Page.EvaluateFunctionAsync("message => window.chrome.webview.postMessage(message)", message);
+  }
+
   /// <summary>Posts a message as the page does and returns the error or message of the first reply of that op.</summary>
   public Task<string> Ask(object message, string op) {
     return Page.EvaluateFunctionAsync<string>(@"(message, op) => new Promise(resolve => {

@@ -29,7 +29,7 @@ public class WindowTests : IClassFixture<Window> {
     Assert.Equal("https://apparel-demo.example/index.html", window.Page.Url);
     Assert.Single(await window.Browser.PagesAsync());
     Assert.Equal("", await window.Ask(new { op = "cdrStart", token }, "cdrAck"));
-    await window.Page.EvaluateFunctionAsync("token => window.chrome.webview.postMessage({ op: 'cdrCancel', token })", token);
+    await window.Post(new { op = "cdrCancel", token });
   }
 
   [Fact]
@@ -67,7 +67,7 @@ public class WindowTests : IClassFixture<Window> {
     Assert.Equal("", await window.Ask(new { op = "cdrStart", token }, "cdrAck"));
     Assert.Equal("重复的原稿传输。", await window.Ask(new { op = "cdrStart", token }, "cdrAck"));
     Assert.Equal("原稿分块过大。", await window.Ask(new { op = "cdrChunk", token, data = new string('A', 700004) }, "cdrAck"));
-    await window.Page.EvaluateFunctionAsync("token => window.chrome.webview.postMessage({ op: 'cdrCancel', token })", token);
+    await window.Post(new { op = "cdrCancel", token });
     Assert.Equal("原稿传输已中断。", await window.Ask(new { op = "cdrChunk", token, data = "AAAA" }, "cdrAck"));
     Assert.Equal("原稿传输已中断，请重试。", await window.Ask(new { op = "vectorStream", id = "x", token }, "vector"));
   }
@@ -75,7 +75,7 @@ public class WindowTests : IClassFixture<Window> {
   [Fact]
   public async Task SecondRequestWithAnIdInFlightIsDropped() {
     // A slow reader keeps the first request in flight while the second arrives.
-    string reader = Path.Combine(window.Home.Data, "MenswearDesignTrial", "Reader", "cdr2xhtml.exe");
+    string reader = window.Home.Reader;
     File.Delete(reader);
     File.WriteAllText(reader, "#!/bin/sh\nsleep 2\nexec cdr2xhtml \"$@\"\n");
     Process.Start("chmod", "+x " + reader).WaitForExit();
@@ -89,7 +89,7 @@ public class WindowTests : IClassFixture<Window> {
       for (const id of ['a', 'a', 'b']) host.postMessage({ op: 'vector', id, data });
     })", Convert.ToBase64String(File.ReadAllBytes(Scratch.Sample("one-page.cdr"))));
     File.Delete(reader);
-    Process.Start("ln", "-s /usr/bin/cdr2xhtml " + reader).WaitForExit();
+    window.Home.LinkReader();
     Assert.Equal("a,b", seen);
   }
 

@@ -194,7 +194,8 @@ namespace Microsoft.Web.WebView2.Core {
           await request.RespondAsync(new ResponseData { Status = HttpStatusCode.NotFound });
           return;
         }
-        string type = Path.GetExtension(file) == ".html" ? "text/html; charset=utf-8" : Path.GetExtension(file) == ".js" ? "text/javascript" : "application/octet-stream";
+        string extension = Path.GetExtension(file);
+        string type = extension == ".html" ? "text/html; charset=utf-8" : extension == ".js" ? "text/javascript" : "application/octet-stream";
         await request.RespondAsync(new ResponseData { Status = HttpStatusCode.OK, ContentType = type, BodyData = File.ReadAllBytes(file) });
       } catch (Exception) {
       }
