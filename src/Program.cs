@@ -6,20 +6,10 @@
  * numbers starting at 00001. Any failure is written to error.txt with exit code 1.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
-using System.Net.Security;
-using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Xml;
 using Velopack;
 
