@@ -178,10 +178,10 @@ internal sealed class Workbench : Form {
             });
             else File.WriteAllBytes(target, Convert.FromBase64String(data["data"]));
             string exe = Application.ExecutablePath;
-            string[] vector = await Task.Run(() => RunConverter(exe, work));
+            string[] pages = await Task.Run(() => RunConverter(exe, work));
             // Proofs come from the same ordinal-sorted SVG list as the pages, so proofs[i] is the
             // PNG beside pages[i], or null where none was written.
-            if (!IsDisposed) core.PostWebMessageAsJson(json.Serialize(new { op = "vector", id = id, pages = vector, proofs = Directory.GetFiles(work, "*.svg").OrderBy(x => x, StringComparer.Ordinal).Select(x => Path.ChangeExtension(x, ".png")).Select(x => File.Exists(x) ? Convert.ToBase64String(File.ReadAllBytes(x)) : null).ToArray() }));
+            if (!IsDisposed) core.PostWebMessageAsJson(json.Serialize(new { op = "vector", id = id, pages = pages, proofs = Directory.GetFiles(work, "*.svg").OrderBy(x => x, StringComparer.Ordinal).Select(x => Path.ChangeExtension(x, ".png")).Select(x => File.Exists(x) ? Convert.ToBase64String(File.ReadAllBytes(x)) : null).ToArray() }));
           } finally {
             // Freeing the id lets the same file be converted again later.
             running.Remove(id);
