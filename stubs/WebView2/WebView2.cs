@@ -67,7 +67,6 @@ namespace Microsoft.Web.WebView2.Core {
   }
 
   public class CoreWebView2NewWindowRequestedEventArgs : EventArgs {
-    public string Uri { get; internal set; }
     public bool Handled { get; set; }
   }
 
@@ -127,7 +126,7 @@ namespace Microsoft.Web.WebView2.Core {
       page.Load += (sender, e) => Raise(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()));
       browser.Disconnected += (sender, e) => Raise(() => control.FindForm()?.Close());
       page.Popup += (sender, e) => {
-        var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = e.PopupPage.Url };
+        var args = new CoreWebView2NewWindowRequestedEventArgs();
         control.Invoke(new Action(() => NewWindowRequested?.Invoke(this, args)));
         if (args.Handled) e.PopupPage.CloseAsync();
       };
